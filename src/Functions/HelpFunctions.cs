@@ -556,7 +556,7 @@ namespace InstaladorBeldafen.Functions
         public static bool HasLegacyArtifacts()
         {
             if (LegacyDataDirs.Any(d => Directory.Exists(d))) return true;
-            Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+            Type shellType; try { shellType = Type.GetTypeFromProgID("WScript.Shell"); } catch (NotImplementedException) { shellType = null; }
             object shell = shellType != null ? Activator.CreateInstance(shellType) : null;
             foreach (string folder in GetShortcutFolders())
             {
@@ -571,7 +571,7 @@ namespace InstaladorBeldafen.Functions
         {
             log?.Invoke("─── Pesquisa de atalhos legados ───");
             int removedShortcuts = 0;
-            Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+            Type shellType; try { shellType = Type.GetTypeFromProgID("WScript.Shell"); } catch (NotImplementedException) { shellType = null; }
             object shell = shellType != null ? Activator.CreateInstance(shellType) : null;
             foreach (string folder in GetShortcutFolders())
             {
