@@ -2,6 +2,10 @@
 # Compila o instalador e os testes e corre-os com o xunit.runner.console sob Mono.
 set -euo pipefail
 cd "$(dirname "$0")/.."
+# Os stand-ins do anfitrião Windows (stubs/), com uma pasta de estado própria dos testes
+export BELDAFEN_STUB_STATE="${BELDAFEN_STUB_STATE:-$(mktemp -d)}"
+source stubs/env.sh
+bash stubs/setup.sh
 dotnet build -c Release tests/InstaladorBeldafen.Tests -nologo -v q
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 out=$(mktemp)

@@ -55,7 +55,9 @@ namespace InstaladorBeldafen.Functions
         public static Dictionary<string, string> GetAssetUrls(string owner, string repo, string tag)
         {
             // Looks the release up by its tag name rather than by id.
-            string url = "https://api.github.com/repos/" + owner + "/" + repo + "/releases/tags/" + tag;
+            // BELDAFEN_GITHUB_API aponta a API para outro servidor (por omissão, a do GitHub).
+            string api = Environment.GetEnvironmentVariable("BELDAFEN_GITHUB_API") ?? "https://api.github.com";
+            string url = api.TrimEnd('/') + "/repos/" + owner + "/" + repo + "/releases/tags/" + tag;
             using (var resp = SendAuthed(url, "application/vnd.github+json"))
             {
                 resp.EnsureSuccessStatusCode();

@@ -748,6 +748,8 @@ namespace InstaladorBeldafen.Functions
 
         public static List<TransportServiceInfo> GetTransportServices(TransportManifest manifest)
         {
+            // BELDAFEN_DOWNLOADS_URL aponta os downloads diretos para outro servidor.
+            string downloads = Environment.GetEnvironmentVariable("BELDAFEN_DOWNLOADS_URL") ?? "https://downloads_hetzner.beldafen.example/AutoInstalador/";
             var list = new List<TransportServiceInfo>
             {
                 new TransportServiceInfo
@@ -763,8 +765,8 @@ namespace InstaladorBeldafen.Functions
                     LogoResource = "InstaladorBeldafen.resources.mobiave.png", IsDirectoryBased = false,
                     X86Exe = "XI.Shop.HelperService.exe", X64Exe = "XI.Shop.HelperService.exe",
                     DirectoryName = "mobiave",
-                    DirectDownloadUrlX86 = "https://downloads_hetzner.beldafen.example/AutoInstalador/XI.Shop.MobiaveX86.zip",
-                    DirectDownloadUrlX64 = "https://downloads_hetzner.beldafen.example/AutoInstalador/XI.Shop.MobiaveX64.zip",
+                    DirectDownloadUrlX86 = downloads + "XI.Shop.MobiaveX86.zip",
+                    DirectDownloadUrlX64 = downloads + "XI.Shop.MobiaveX64.zip",
                 },
                 new TransportServiceInfo
                 {
@@ -786,15 +788,15 @@ namespace InstaladorBeldafen.Functions
                     LogoResource = "InstaladorBeldafen.resources.mobiazores.png", IsDirectoryBased = false,
                     X86Exe = "XI.Shop.AZORESX86.exe", X64Exe = "XI.Shop.AZORESX64.exe",
                     DirectoryName = "mobiazores",
-                    DirectDownloadUrlX86 = "https://downloads_hetzner.beldafen.example/AutoInstalador/XI.Shop.AZORESX86.zip",
-                    DirectDownloadUrlX64 = "https://downloads_hetzner.beldafen.example/AutoInstalador/XI.Shop.AZORESX64.zip",
+                    DirectDownloadUrlX86 = downloads + "XI.Shop.AZORESX86.zip",
+                    DirectDownloadUrlX64 = downloads + "XI.Shop.AZORESX64.zip",
                 },
                 new TransportServiceInfo
                 {
                     Name = "Busway", ServiceName = "BeldafenBusWay", DisplayName = "BELDAFEN BusWay",
                     LogoResource = "InstaladorBeldafen.resources.busway.png", IsDirectoryBased = true,
                     DirectoryName = "busway", MainExe = "WorkerBusWayService.exe",
-                    DirectDownloadUrl = "https://downloads_hetzner.beldafen.example/AutoInstalador/BusWay.zip",
+                    DirectDownloadUrl = downloads + "BusWay.zip",
                     LegacyMsiNames = new[] { "BeldafenBusWay" },
                     LegacyServiceNames = new[] { "Beldafen BusWay" },
                 },
@@ -810,7 +812,7 @@ namespace InstaladorBeldafen.Functions
                             Name = "Transdev V1", ServiceName = "BeldafenTransdev", DisplayName = "BELDAFEN Transdev",
                             LogoResource = "InstaladorBeldafen.resources.transdev.jpg", IsDirectoryBased = true,
                             DirectoryName = "transdev", MainExe = "WorkerAmiService.exe",
-                            DirectDownloadUrl = "https://downloads_hetzner.beldafen.example/AutoInstalador/AmiV1.zip",
+                            DirectDownloadUrl = downloads + "AmiV1.zip",
                             LegacyMsiNames = new[] { "BeldafenTransdev" },
                         },
                         new TransportServiceInfo
@@ -818,7 +820,7 @@ namespace InstaladorBeldafen.Functions
                             Name = "Transdev V2", ServiceName = "BeldafenAmiTransdev", DisplayName = "BeldafenAmiTransdev",
                             LogoResource = "InstaladorBeldafen.resources.transdev.jpg", IsDirectoryBased = true,
                             DirectoryName = "transdevv2", MainExe = "Beldafen.API.WorkerServiceAMITransdev.exe",
-                            DirectDownloadUrl = "https://downloads_hetzner.beldafen.example/AutoInstalador/AmiTransdevV2.zip",
+                            DirectDownloadUrl = downloads + "AmiTransdevV2.zip",
                             LegacyMsiNames = new[] { "BeldafenAmiTransdev" },
                         },
                     },
@@ -828,7 +830,7 @@ namespace InstaladorBeldafen.Functions
                     Name = "TML", ServiceName = "BeldafenTML", DisplayName = "BELDAFEN TML",
                     LogoResource = "InstaladorBeldafen.resources.tml.png", IsDirectoryBased = true,
                     DirectoryName = "tml", MainExe = "Beldafen.API.WorkerTMLService.exe",
-                    DirectDownloadUrl = "https://downloads_hetzner.beldafen.example/AutoInstalador/TML.zip",
+                    DirectDownloadUrl = downloads + "TML.zip",
                     LegacyMsiNames = new[] { "BeldafenTML" },
                     LegacyServiceNames = new[] { "Beldafen TML" },
                 },
