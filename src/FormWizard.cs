@@ -656,9 +656,9 @@ namespace InstaladorBeldafen
             int y = 16;
             _lblDesc7 = AddText(_s.Step7_DescPreview, ref y, 40);
             _lblLogTitle7 = AddText(_s.Step7_LogTitlePreview, ref y, 24, Accent, true);
-            _log7 = AddLog(y, 250);
-            y += 258;
-            _lblSummary7 = AddText("", ref y, 150);
+            _log7 = AddLog(y, 190);
+            y += 196;
+            _lblSummary7 = AddText("", ref y, 160);
 
             var selected = SelectedServices();
             if (_cleanup == true) Log(_log7, _s.Step7_PreviewCleanup, Fg);

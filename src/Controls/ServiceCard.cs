@@ -56,13 +56,17 @@ namespace InstaladorBeldafen.Controls
                     Checked    = selected,
                     Cursor     = Cursors.Hand,
                 };
-                _toggle.FlatAppearance.CheckedBackColor = Accent;
+                void Paint()
+                {
+                    _toggle.BackColor = _toggle.Checked ? Accent : Card;
+                    _toggle.ForeColor = _toggle.Checked ? Dark : Fg;
+                }
                 _toggle.CheckedChanged += (o, e) =>
                 {
-                    _toggle.ForeColor = _toggle.Checked ? Dark : Fg;
+                    Paint();
                     SelectedChanged?.Invoke(this, EventArgs.Empty);
                 };
-                _toggle.ForeColor = selected ? Dark : Fg;
+                Paint();
                 Controls.Add(_toggle);
             }
             else
