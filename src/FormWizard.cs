@@ -16,14 +16,14 @@ namespace InstaladorBeldafen
 {
     internal sealed class FormWizard : Form
     {
-        // Cores — mesma paleta do desinstalador
-        private static readonly Color Dark    = Color.FromArgb(0, 33, 33);
-        private static readonly Color Card    = Color.FromArgb(12, 52, 52);
-        private static readonly Color Accent  = Color.FromArgb(133, 222, 25);
-        private static readonly Color Fg      = Color.FromArgb(245, 250, 245);
-        private static readonly Color Muted   = Color.FromArgb(180, 205, 205);
-        private static readonly Color Red     = Color.FromArgb(255, 92, 92);
-        private static readonly Color Warn    = Color.FromArgb(255, 196, 64);
+        // Cores — mesma paleta do desinstalador (também usada pelos controlos do assistente)
+        internal static readonly Color Dark    = Color.FromArgb(0, 33, 33);
+        internal static readonly Color Card    = Color.FromArgb(12, 52, 52);
+        internal static readonly Color Accent  = Color.FromArgb(133, 222, 25);
+        internal static readonly Color Fg      = Color.FromArgb(245, 250, 245);
+        internal static readonly Color Muted   = Color.FromArgb(180, 205, 205);
+        private static readonly Color Red      = Color.FromArgb(255, 92, 92);
+        private static readonly Color Warn     = Color.FromArgb(255, 196, 64);
 
         private const int StepCount = 7;
 

@@ -8,12 +8,6 @@ namespace InstaladorBeldafen.Controls
     /// <summary>Cartão de um serviço de transportes no Passo 6: logotipo, nome e estado/seleção.</summary>
     internal sealed class ServiceCard : Panel
     {
-        private static readonly Color Card   = Color.FromArgb(12, 52, 52);
-        private static readonly Color Accent = Color.FromArgb(133, 222, 25);
-        private static readonly Color Dark   = Color.FromArgb(0, 33, 33);
-        private static readonly Color Fg     = Color.FromArgb(245, 250, 245);
-        private static readonly Color Muted  = Color.FromArgb(180, 205, 205);
-
         private readonly CheckBox _toggle;
 
         public TransportServiceInfo Service { get; }
@@ -25,7 +19,7 @@ namespace InstaladorBeldafen.Controls
             Service   = svc;
             Size      = new Size(170, 150);
             Margin    = new Padding(8);
-            BackColor = Card;
+            BackColor = FormWizard.Card;
 
             var pic = new PictureBox
             {
@@ -38,7 +32,7 @@ namespace InstaladorBeldafen.Controls
                 Text      = svc.DisplayName,
                 Location  = new Point(6, 78), Size = new Size(158, 32),
                 Font      = new Font("Segoe UI", 8.5f, FontStyle.Bold),
-                ForeColor = Fg, BackColor = Color.Transparent,
+                ForeColor = FormWizard.Fg, BackColor = Color.Transparent,
                 TextAlign = ContentAlignment.MiddleCenter,
             };
             Controls.Add(pic);
@@ -58,8 +52,8 @@ namespace InstaladorBeldafen.Controls
                 };
                 void Paint()
                 {
-                    _toggle.BackColor = _toggle.Checked ? Accent : Card;
-                    _toggle.ForeColor = _toggle.Checked ? Dark : Fg;
+                    _toggle.BackColor = _toggle.Checked ? FormWizard.Accent : FormWizard.Card;
+                    _toggle.ForeColor = _toggle.Checked ? FormWizard.Dark : FormWizard.Fg;
                 }
                 _toggle.CheckedChanged += (o, e) =>
                 {
@@ -75,7 +69,7 @@ namespace InstaladorBeldafen.Controls
                 {
                     Text      = svc.ComingSoon ? s.Step6_CardComingSoon : s.Step6_CardUnavailable,
                     Location  = new Point(6, 114), Size = new Size(158, 28),
-                    ForeColor = Muted, BackColor = Color.Transparent,
+                    ForeColor = FormWizard.Muted, BackColor = Color.Transparent,
                     TextAlign = ContentAlignment.MiddleCenter,
                 });
             }
