@@ -35,6 +35,9 @@ rm -f build/LeitorPasses.zip
 
 # CUPS e a fila da impressora de recibos (imprime para PDF)
 mkdir -p /run/cups
-if ! lpstat -r >/dev/null 2>&1; then /usr/sbin/cupsd; sleep 1; fi
+if ! lpstat -r 2>/dev/null | grep -q "is running"; then
+    /usr/sbin/cupsd
+    for _ in $(seq 50); do lpstat -r 2>/dev/null | grep -q "is running" && break; sleep 0.2; done
+fi
 lpstat -v Recibos80 >/dev/null 2>&1 ||
     lpadmin -p Recibos80 -E -v cups-pdf:/ -P recibos80.ppd -D "Impressora de recibos 80 mm" 2>/dev/null
