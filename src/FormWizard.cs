@@ -406,7 +406,7 @@ namespace InstaladorBeldafen
             cboPrinter.SelectedIndexChanged += (s, e) =>
             {
                 string printer = cboPrinter.SelectedItem as string;
-                if (printer == _printer && cboPaper.Items.Count > 0) return;
+                if (printer == null || (printer == _printer && cboPaper.Items.Count > 0)) return;
                 string keepPaper = printer == _printer ? _paper : null;
                 _printer = printer;
                 _paper = null;
@@ -432,15 +432,14 @@ namespace InstaladorBeldafen
                 ShowPaper();
             };
 
+            // Recarrega a lista mantendo a impressora e o papel escolhidos, se ainda existirem.
             void LoadPrinters()
             {
-                string keep = _printer;
                 cboPrinter.Items.Clear();
-                foreach (string p in HelpFunctions.GetInstalledPrinters()) cboPrinter.Items.Add(p);
                 cboPaper.Items.Clear();
-                _printer = null;
-                if (keep != null && cboPrinter.Items.Contains(keep)) cboPrinter.SelectedItem = keep;
-                else { _paper = null; cboPaper.Enabled = false; ShowPaper(); }
+                foreach (string p in HelpFunctions.GetInstalledPrinters()) cboPrinter.Items.Add(p);
+                if (_printer != null && cboPrinter.Items.Contains(_printer)) cboPrinter.SelectedItem = _printer;
+                else { _printer = _paper = null; cboPaper.Enabled = false; ShowPaper(); }
             }
             btnRefresh.Click += (s, e) => LoadPrinters();
             LoadPrinters();
