@@ -411,24 +411,21 @@ namespace InstaladorBeldafen
                 _printer = printer;
                 _paper = null;
                 cboPaper.Items.Clear();
-                cboPaper.Enabled = printer != null;
-                if (printer != null)
+                cboPaper.Enabled = true;
+                try
                 {
-                    try
+                    var (dw, dh, _) = HelpFunctions.GetPrinterPaperInfo(printer);
+                    PaperSize preselect = null;
+                    foreach (PaperSize p in new PrinterSettings { PrinterName = printer }.PaperSizes)
                     {
-                        var (dw, dh, _) = HelpFunctions.GetPrinterPaperInfo(printer);
-                        PaperSize preselect = null;
-                        foreach (PaperSize p in new PrinterSettings { PrinterName = printer }.PaperSizes)
-                        {
-                            cboPaper.Items.Add(p);
-                            if (keepPaper != null ? p.PaperName == keepPaper
-                                                  : preselect == null && Math.Abs(p.Width * 0.254f - dw) < 0.5f && Math.Abs(p.Height * 0.254f - dh) < 0.5f)
-                                preselect = p;
-                        }
-                        if (preselect != null) cboPaper.SelectedItem = preselect;
+                        cboPaper.Items.Add(p);
+                        if (keepPaper != null ? p.PaperName == keepPaper
+                                              : preselect == null && Math.Abs(p.Width * 0.254f - dw) < 0.5f && Math.Abs(p.Height * 0.254f - dh) < 0.5f)
+                            preselect = p;
                     }
-                    catch { }
+                    if (preselect != null) cboPaper.SelectedItem = preselect;
                 }
+                catch { }
                 ShowPaper();
             };
 
