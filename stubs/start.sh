@@ -31,6 +31,8 @@ for _ in $(seq 50); do grep -q "A servir" "$BELDAFEN_STUB_STATE/server.log" && b
 
 export BELDAFEN_GITHUB_API="http://127.0.0.1:$port"
 export BELDAFEN_DOWNLOADS_URL="http://127.0.0.1:$port/AutoInstalador/"
+# O servidor de substituição aceita qualquer token de leitura
+export BELDAFEN_GITHUB_TOKEN="${BELDAFEN_GITHUB_TOKEN:-<GITHUB_TOKEN>}"
 
 if [ -z "${DISPLAY:-}" ]; then
     Xvfb :77 -screen 0 1280x900x24 >/dev/null 2>&1 &

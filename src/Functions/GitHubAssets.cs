@@ -23,7 +23,8 @@ namespace InstaladorBeldafen.Functions
     public static class GitHubAssets
     {
         // Token de leitura — somente para descarregar os instaladores do repositório de distribuição privado.
-        private const string Token = "<GITHUB_TOKEN>";
+        // Vem da definição BELDAFEN_GITHUB_TOKEN, para não ficar incorporado no executável.
+        private static string Token => Environment.GetEnvironmentVariable("BELDAFEN_GITHUB_TOKEN");
 
         /// <summary>
         /// One client serves every call; its handler has automatic redirects turned off, and each

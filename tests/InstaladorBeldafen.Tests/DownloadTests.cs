@@ -67,10 +67,16 @@ namespace InstaladorBeldafen.Tests
             Assert.Equal("payload", File.ReadAllText(dest));
 
             server.Requests.Clear();
-            using (var resp = GitHubAssets.GetFollowingRedirect(server.BaseUrl + "/b", "application/octet-stream"))
-                Assert.Equal("payload", resp.Content.ReadAsStringAsync().Result);
+            string token = Environment.GetEnvironmentVariable("BELDAFEN_GITHUB_TOKEN");
+            Environment.SetEnvironmentVariable("BELDAFEN_GITHUB_TOKEN", "token-de-teste");
+            try
+            {
+                using (var resp = GitHubAssets.GetFollowingRedirect(server.BaseUrl + "/b", "application/octet-stream"))
+                    Assert.Equal("payload", resp.Content.ReadAsStringAsync().Result);
+            }
+            finally { Environment.SetEnvironmentVariable("BELDAFEN_GITHUB_TOKEN", token); }
             Assert.Equal(new[] { "/b", "/file" }, server.Requests.Select(r => r.Path));
-            Assert.StartsWith("Bearer ", server.Requests[0].Authorization);
+            Assert.Equal("Bearer token-de-teste", server.Requests[0].Authorization);
             Assert.Null(server.Requests[1].Authorization);
         }
 
