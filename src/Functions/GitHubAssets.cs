@@ -144,7 +144,7 @@ namespace InstaladorBeldafen.Functions
                     resp.Dispose();
                     continue;
                 }
-                resp.EnsureSuccessStatusCode();
+                try { resp.EnsureSuccessStatusCode(); } catch { resp.Dispose(); throw; }
                 break;
             }
 
@@ -208,7 +208,7 @@ namespace InstaladorBeldafen.Functions
                 var follow = new HttpRequestMessage(HttpMethod.Get, loc);
                 resp = Http.SendAsync(follow, HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult();
             }
-            resp.EnsureSuccessStatusCode();
+            try { resp.EnsureSuccessStatusCode(); } catch { resp.Dispose(); throw; }
             return resp;
         }
 
