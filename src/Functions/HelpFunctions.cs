@@ -1017,7 +1017,7 @@ namespace InstaladorBeldafen.Functions
             L("  [5/6] Registar serviço Windows...");
             L("  binPath: " + exePath);
             var (createCode, _, createErr) = RunProcess("sc.exe",
-                $"create \"{svc.ServiceName}\" binPath= \"{exePath}\" start= auto displayname= \"{svc.DisplayName}\"", log, true);
+                $"create \"{svc.ServiceName}\" binPath= \"\\\"{exePath}\\\"\" start= auto displayname= \"{svc.DisplayName}\"", log, true);
             L(createCode == 0 ? "  sc create ✓" : $"  sc create falhou ({createCode}): {createErr?.Trim()}");
 
             L("  [6/6] Iniciar serviço...");

@@ -63,7 +63,7 @@ namespace InstaladorBeldafen.Tests
                 Assert.True(File.Exists(Path.Combine(destDir, "appsettings.json")));
                 Assert.False(Directory.Exists(Path.Combine(destDir, "Logs")));
                 string service = File.ReadAllText(Path.Combine(State, "services", "BeldafenTML.service"));
-                Assert.Contains("binpath=" + Path.Combine(destDir, "Beldafen.API.WorkerTMLService.exe") + "\n", service);
+                Assert.Contains("binpath=\"" + Path.Combine(destDir, "Beldafen.API.WorkerTMLService.exe") + "\"\n", service);
                 Assert.Contains("start=auto\n", service);
                 Assert.Contains("state=RUNNING\n", service);
                 Assert.Contains("sc start ✓", log.ToString());
