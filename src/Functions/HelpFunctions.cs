@@ -1027,10 +1027,12 @@ namespace InstaladorBeldafen.Functions
             L("✓ " + svc.DisplayName + " instalado com sucesso.");
         }
 
+            if (createCode != 0) throw new InvalidOperationException($"sc create falhou ({createCode})");
         public static void UninstallLegacyMsiIfPresent(string displayName, Action<string> log)
         {
             void L(string msg) => log?.Invoke(msg);
 
+            if (startCode != 0) throw new InvalidOperationException($"sc start falhou ({startCode})");
             foreach (RegistryView view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
             {
                 try
