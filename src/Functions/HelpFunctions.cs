@@ -41,13 +41,12 @@ namespace InstaladorBeldafen.Functions
             "ctt.pt/fepme/app/open/paymentReference",
             "anydesk.com/pt/downloads/windows",
         };
-        private static readonly string[] LegacyDataDirs =
+        private static string[] LegacyDataDirs => new[]
         {
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Beldafen"),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),      "Beldafen"),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Beldafen"),
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Apps", "2.0"),
-        };
+        }.Concat(LegacyClickOnceDirs()).ToArray();
 
         private static readonly IntPtr HWND_BROADCAST = new IntPtr(0xffff);
         private const uint PRINTER_ALL_ACCESS      = 0x000F000C;
@@ -553,6 +552,15 @@ namespace InstaladorBeldafen.Functions
 
         // ─── Artefactos legados ───────────────────────────────────────────────────
 
+        // O armazenamento ClickOnce (Apps\2.0) é partilhado com outras aplicações:
+        // só as pastas "beld…" da versão anterior são artefactos legados.
+        private static IEnumerable<string> LegacyClickOnceDirs()
+        {
+            string store = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Apps", "2.0");
+            try { return Directory.GetDirectories(store, "beld*", SearchOption.AllDirectories); }
+            catch { return new string[0]; }
+        }
+
         public static bool HasLegacyArtifacts()
         {
             if (LegacyDataDirs.Any(d => Directory.Exists(d))) return true;
@@ -1019,20 +1027,20 @@ namespace InstaladorBeldafen.Functions
             var (createCode, _, createErr) = RunProcess("sc.exe",
                 $"create \"{svc.ServiceName}\" binPath= \"\\\"{exePath}\\\"\" start= auto displayname= \"{svc.DisplayName}\"", log, true);
             L(createCode == 0 ? "  sc create ✓" : $"  sc create falhou ({createCode}): {createErr?.Trim()}");
+            if (createCode != 0) throw new InvalidOperationException($"sc create falhou ({createCode})");
 
             L("  [6/6] Iniciar serviço...");
             var (startCode, _, startErr) = RunProcess("sc.exe", $"start \"{svc.ServiceName}\"", log, true);
             L(startCode == 0 ? "  sc start ✓" : $"  sc start falhou ({startCode}): {startErr?.Trim()}");
+            if (startCode != 0) throw new InvalidOperationException($"sc start falhou ({startCode})");
 
             L("✓ " + svc.DisplayName + " instalado com sucesso.");
         }
 
-            if (createCode != 0) throw new InvalidOperationException($"sc create falhou ({createCode})");
         public static void UninstallLegacyMsiIfPresent(string displayName, Action<string> log)
         {
             void L(string msg) => log?.Invoke(msg);
 
-            if (startCode != 0) throw new InvalidOperationException($"sc start falhou ({startCode})");
             foreach (RegistryView view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
             {
                 try
