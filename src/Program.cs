@@ -160,7 +160,7 @@ namespace InstaladorBeldafen
             FormBorderStyle = FormBorderStyle.None;
             StartPosition   = FormStartPosition.CenterScreen;
             Size            = new Size(440, 160);
-            BackColor       = Color.FromArgb(0, 33, 33);
+            BackColor       = FormWizard.Dark;
             ShowInTaskbar   = false;
 
             Paint += (s, e) =>
@@ -198,7 +198,7 @@ namespace InstaladorBeldafen
                 Location  = new Point(90, 26),
                 Size      = new Size(330, 22),
                 Font      = new Font("Segoe UI", 10f, FontStyle.Bold),
-                ForeColor = Color.FromArgb(245, 250, 245),
+                ForeColor = FormWizard.Fg,
                 BackColor = Color.Transparent,
                 AutoSize  = false,
                 TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
@@ -210,7 +210,7 @@ namespace InstaladorBeldafen
                 Location  = new Point(90, 52),
                 Size      = new Size(330, 20),
                 Font      = new Font("Segoe UI", 9f),
-                ForeColor = Color.FromArgb(133, 222, 25),
+                ForeColor = FormWizard.Accent,
                 BackColor = Color.Transparent,
                 AutoSize  = false,
                 TextAlign = System.Drawing.ContentAlignment.MiddleLeft,

@@ -322,7 +322,7 @@ namespace InstaladorBeldafen
                     Log("── Registo do Sistema ──────────────", Accent);
                     Log("  A remover entrada do Painel de Controlo...");
                     HelpFunctions.UnregisterFromControlPanel();
-                    Log("✓ Entrada removida.", Color.FromArgb(133, 222, 25));
+                    Log("✓ Entrada removida.", Accent);
                 }
 
                 Log("");

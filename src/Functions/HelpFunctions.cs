@@ -259,7 +259,7 @@ namespace InstaladorBeldafen.Functions
                                     fields &= ~0x00000008u;
                                     Marshal.WriteInt32(dmMerged, 72, (int)fields);
 
-                                    if (DocumentProperties(IntPtr.Zero, hSrc, originalName, dmOut, dmMerged, DM_IN_BUFFER | 0x0002) > 0)
+                                    if (DocumentProperties(IntPtr.Zero, hSrc, originalName, dmOut, dmMerged, DM_IN_BUFFER | DM_OUT_BUFFER) > 0)
                                     { dmFinal = dmOut; dmOut = IntPtr.Zero; dmFinalLen = dmSize; }
                                 }
                                 else
