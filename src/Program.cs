@@ -192,7 +192,7 @@ namespace InstaladorBeldafen
             }
             catch { /* imagem em falta é aceitável */ }
 
-            var lbl1 = new Label
+            var lblTitle = new Label
             {
                 Text      = "Assistente de Instalação BELDAFEN",
                 Location  = new Point(90, 26),
@@ -204,7 +204,7 @@ namespace InstaladorBeldafen
                 TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
             };
 
-            var lbl2 = new Label
+            var lblSubtitle = new Label
             {
                 Text      = "A preparar instalação...",
                 Location  = new Point(90, 52),
@@ -236,7 +236,7 @@ namespace InstaladorBeldafen
                 MarqueeAnimationSpeed = 25,
             };
 
-            Controls.AddRange(new Control[] { pic, lbl1, lbl2, _lblStatus, pb });
+            Controls.AddRange(new Control[] { pic, lblTitle, lblSubtitle, _lblStatus, pb });
         }
 
         internal void SetStatus(string fileName)

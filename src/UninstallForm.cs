@@ -235,7 +235,7 @@ namespace InstaladorBeldafen
             _btnUninstall.Enabled  = !busy;
             _btnCancel.Enabled     = !busy;
             foreach (Control c in _pnlChecks.Controls)
-                if (c is CheckBox chkr) chkr.Enabled = !busy && IsComponentEnabled(chkr);
+                if (c is CheckBox chk) chk.Enabled = !busy && IsComponentEnabled(chk);
         }
 
         private bool IsComponentEnabled(CheckBox chk)
